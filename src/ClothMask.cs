@@ -145,7 +145,7 @@ internal static class ClothMask {
     /// Devolve a tatuagem recortada: opaca onde nenhuma armadura (do grupo chest ou legs) cobre, sumida onde cobre.
     /// Reaproveita <paramref name="reuse"/> se o tamanho bate. Null se o mapa não tem o que recortar.
     /// </summary>
-    internal static Texture2D Apply(string tattooId, Mesh shell, byte[] chest, byte[] legs, Texture2D reuse, bool compress) {
+    internal static Texture2D Apply(string tattooId, Mesh shell, byte[] chest, byte[] legs, Texture2D reuse = null, bool compress = true) {
         // There is nothing to cut unless at least one armour group has a coverage map.
         if (shell == null || (chest == null && legs == null)) return null;
         Color32[] src = TattooLibrary.GetPixels(tattooId, out int w, out int h);

@@ -88,7 +88,7 @@ public class Plugin : BaseUnityPlugin {
     private void OnDestroy() {
         // The ?. is needed because Harmony stays null when Awake returned early on a dedicated
         // server.
-        Harmony?.UnpatchSelf();
+        Harmony?.UnpatchAll(ModGUID);
         TattooCamera.Shutdown();
     }
 }

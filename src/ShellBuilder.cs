@@ -189,7 +189,7 @@ namespace ValheimTattoos
 
         // ---- Monta (ou atualiza) a casca. Se veio `reuse`, reaproveita esse mesh em vez de
         // criar um novo.
-        internal static Mesh Build(SkinnedMeshRenderer body, TattooSlot slot, TattooEntry e, Mesh reuse)
+        internal static Mesh Build(SkinnedMeshRenderer body, TattooSlot slot, TattooEntry e, Mesh reuse = null)
         {
             // Returns null when nothing can be drawn: missing inputs, an invalid body, a region
             // with no triangles, or art that lands on no triangle. In those cases reuse is left
