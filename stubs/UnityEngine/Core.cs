@@ -150,9 +150,10 @@ namespace UnityEngine
         internal override void OnDestroyInternal()
         {
             if (m_destroyed) return;
-            foreach (Transform ch in transform.m_children.ToArray()) ch.gameObject.OnDestroyInternal();
+            Transform t = transform;
+            foreach (Transform ch in t.m_children.ToArray()) ch.gameObject.OnDestroyInternal();
             foreach (Component c in m_components.ToArray()) c.OnDestroyInternal();
-            transform.parent?.m_children.Remove(transform);
+            t.parent?.m_children.Remove(t);
             base.OnDestroyInternal();
         }
 
