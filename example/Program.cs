@@ -56,14 +56,24 @@ sliders[3].value = 1.5f;                // tamanho
 sliders[0].value = 0.25f;               // vermelho
 sliders[6].value = 0.8f;                // zoom
 Console.WriteLine($"Depois dos cliques: {Labels()}");
-EngineLoop.Frame(40);
-Camera.onPreCull(camera.GetComponent<Camera>());
-Console.WriteLine($"Câmera durante a edição: {camera.transform.position}");
-Camera.onPostRender(camera.GetComponent<Camera>());
+// A câmera como ela é desenhada (entre o pré-cull e o pós-render do mod).
+Vector3 seen = default; Quaternion seenRot = default;
+Camera.onPreCull += c => { seen = c.transform.position; seenRot = c.transform.rotation; };
+void Cam(string what) {
+    EngineLoop.Frame(40);
+    Console.WriteLine($"  {what}: câmera {seen} {seenRot.eulerAngles}, modelo girado {player.transform.Find("Visual").localRotation.eulerAngles.y:0}°");
+}
+Console.WriteLine("Câmera durante a edição:");
+Cam("zoom 0.8 no slot Back");
+ZInput.SetMouse(1f, Vector2.zero); Cam("roda");
+ZInput.SetMouseButton(1, true); ZInput.SetMouse(0f, new Vector2(20f, 10f)); EngineLoop.Frame(); ZInput.SetMouseButton(1, false); Cam("arrasto com o direito");
+ZInput.SetMouseButton(2, true); EngineLoop.Frame(); ZInput.SetMouseButton(2, false); Cam("clique do meio");
+arrows[1].Press(); Cam("slot seguinte");
+arrows[0].Press();
 screen.OnApply();
 EngineLoop.Frame(40);
 string stored = player.m_customData.GetValueOrDefault("ValheimTattoos");
-Console.WriteLine($"Apply guardou: \"{stored}\"; câmera de volta: {camera.transform.position}; painel visível: {panel.gameObject.activeInHierarchy}");
+Console.WriteLine($"Apply guardou: \"{stored}\"; câmera de volta: {seen}; painel visível: {panel.gameObject.activeInHierarchy}");
 
 void Shells(string who, GameObject root) {
     foreach (var r in root.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => r.name.StartsWith("ValheimTattoo_")))
@@ -99,10 +109,13 @@ Console.WriteLine($"Multiplayer: ZDO publicado \"{remoteZdo.GetString("ValheimTa
 Shells("remoto", remote.gameObject);
 
 player.OnDeath();
+remote.OnDeath();   // sem tatuagens próprias no m_customData
 EngineLoop.Frame(40);
-GameObject corpse = UnityEngine.Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None).Single().gameObject;
 Console.WriteLine("Morte:");
-Shells("ragdoll", corpse);
+foreach (Ragdoll corpse in UnityEngine.Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None)) {
+    Console.WriteLine($"  {corpse.name}: ZDO \"{corpse.GetComponent<ZNetView>().GetZDO().GetString("ValheimTattoos_Data")}\", {corpse.GetComponentsInChildren<TattooRenderer>().Length} renderer");
+    Shells("ragdoll", corpse.gameObject);
+}
 
 Localization.instance.SetLanguage("Portuguese_Brazilian");
 Player.Spawn("Viking", new ZDO(ZDO.LocalSession));
