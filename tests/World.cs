@@ -114,6 +114,7 @@ sealed class World : IDisposable, ILogListener
             UnityEngine.Object.DestroyImmediate(o);
         Player.m_localPlayer = null;
         SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Direct3D11;
+        // Loc reads its files once per language change: reading English here makes the next test's switch read again.
         Localization.instance.SetLanguage("English");
         _ = Loc.Title;
         Frames(4);

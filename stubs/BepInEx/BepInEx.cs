@@ -108,7 +108,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 }
 
@@ -165,7 +164,7 @@ namespace BepInEx.Configuration
             var e = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, File = this };
             T value = defaultValue;
             if (m_fileValues.TryGetValue((section, key), out string s))
-                try { value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), s) : Convert.ChangeType(s, typeof(T), CultureInfo.InvariantCulture)); }
+                try { value = (T)Convert.ChangeType(s, typeof(T), CultureInfo.InvariantCulture); }
                 catch (Exception) { }
             m_entries.Add(e);
             e.BoxedValue = value;

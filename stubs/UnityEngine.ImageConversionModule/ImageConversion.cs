@@ -24,7 +24,5 @@ namespace UnityEngine
             tex.Apply(true, markNonReadable);
             return true;
         }
-
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
     }
 }

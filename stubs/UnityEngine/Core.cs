@@ -289,8 +289,6 @@ namespace UnityEngine
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
         public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int i) => m_children[i];
         public void SetAsLastSibling() { if (m_parent != null) { m_parent.m_children.Remove(this); m_parent.m_children.Add(this); } }
         public Transform Find(string path)
         {
@@ -332,10 +330,8 @@ namespace UnityEngine
     {
         public static int frameCount { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float time { get; internal set; }
         // Length of one EngineLoop frame; a run may change it.
         public static float unscaledDeltaTime { get; set; } = 1f / 60f;
-        public static float deltaTime => unscaledDeltaTime;
     }
 
     public static class Screen
@@ -368,7 +364,6 @@ namespace UnityEngine
             {
                 Time.frameCount++;
                 Time.unscaledTime += Time.unscaledDeltaTime;
-                Time.time += Time.unscaledDeltaTime;
                 Send("Update");
                 Send("LateUpdate");
                 foreach (Camera cam in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None))

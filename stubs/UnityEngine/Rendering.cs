@@ -62,7 +62,7 @@ namespace UnityEngine
         {
             get
             {
-                if (s_black == null) { s_black = new Texture2D(4, 4) { name = "UnityBlack" }; s_black.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 0, 0), 16).ToArray()); }
+                if (s_black == null) s_black = new Texture2D(4, 4) { name = "UnityBlack" };   // new pixels are (0, 0, 0, 0)
                 return s_black;
             }
         }
@@ -75,7 +75,6 @@ namespace UnityEngine
             if (px.Length < m_width * m_height) throw new UnityException("Array size must be at least width*height");
             Array.Copy(px, m_pixels, m_width * m_height);
         }
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             CheckReadable();
@@ -235,7 +234,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public void SetFloat(string name, float v) => m_props[Shader.PropertyToID(name)] = v;
         public void SetInt(string name, int v) => m_props[Shader.PropertyToID(name)] = (float)v;
-        public float GetFloat(string name) => m_props.TryGetValue(Shader.PropertyToID(name), out object v) ? (float)v : 0f;
         public void SetColor(int id, Color c) => m_props[id] = c;
         public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
         public Color GetColor(int id) => m_props.TryGetValue(id, out object v) ? (Color)v : Color.black;
@@ -297,7 +295,6 @@ namespace UnityEngine
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
         public static CameraCallback onPostRender;
-        public float fieldOfView { get; set; } = 60f;
         // The first active camera tagged MainCamera.
         public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
     }

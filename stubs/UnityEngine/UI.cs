@@ -102,7 +102,6 @@ namespace UnityEngine.Events
         readonly List<(Object target, string method)> m_persistent = new List<(Object, string)>();
         public int GetPersistentEventCount() => m_persistent.Count;
         public string GetPersistentMethodName(int index) => m_persistent[index].method;
-        public Object GetPersistentTarget(int index) => m_persistent[index].target;
         // What the editor's serialized listener list holds; the game's screens are built with it.
         public void AddPersistentListener(Object target, string method) => m_persistent.Add((target, method));
 
@@ -130,7 +129,6 @@ namespace UnityEngine.Events
     {
         event UnityAction m_calls;
         public void AddListener(UnityAction call) => m_calls += call;
-        public void RemoveAllListeners() => m_calls = null;
         public void Invoke() { InvokePersistent(new object[0]); m_calls?.Invoke(); }
     }
 
@@ -138,7 +136,6 @@ namespace UnityEngine.Events
     {
         event UnityAction<T0> m_calls;
         public void AddListener(UnityAction<T0> call) => m_calls += call;
-        public void RemoveAllListeners() => m_calls = null;
         public void Invoke(T0 arg) { InvokePersistent(new object[] { arg }); m_calls?.Invoke(arg); }
     }
 }

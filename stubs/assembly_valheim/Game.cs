@@ -102,9 +102,8 @@ public class VisEquipment : MonoBehaviour
     private int m_currentChestItemHash;
     private int m_currentLegItemHash;
     private int m_currentHelmetItemHash;
-    public int m_lodUpdates;
 
-    private void UpdateLodgroup() { m_lodUpdates++; }
+    private void UpdateLodgroup() { }
 
     // Wearing an item sets its hash and lays its armour texture over the body ("" takes it off).
     public void SetChestItem(string item, Texture armour) { m_currentChestItemHash = Hash(item); Overlay("_ChestTex", armour); }
