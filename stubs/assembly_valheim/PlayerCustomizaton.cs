@@ -12,7 +12,6 @@ public class PlayerCustomizaton : MonoBehaviour
     public GameObject m_rootPanel;
     public Slider m_hairLevel;
     public Slider m_hairTone;
-    public int m_hairIndex;
 
     private Player GetPlayer() => Player.m_localPlayer;
 
@@ -25,8 +24,8 @@ public class PlayerCustomizaton : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnApply() { m_rootPanel.SetActive(false); }
 
-    public void OnHairLeft() { m_hairIndex--; }
-    public void OnHairRight() { m_hairIndex++; }
+    public void OnHairLeft() { }
+    public void OnHairRight() { }
 
     // The screen, open. Without arrows, the screen has no hair or beard buttons.
     public static PlayerCustomizaton CreateScreen(bool withArrows = true)
