@@ -51,7 +51,7 @@ Slider[] sliders = panel.GetComponentsInChildren<Slider>();
 string Labels() => string.Join(" | ", panel.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
 Console.WriteLine($"Painel ao lado do quadro: {panel.GetComponent<Image>().sprite?.name}, {arrows.Length} setas, {sliders.Length} sliders; {Labels()}");
 arrows[1].Press();                      // slot seguinte
-for (int i = 0; i < TattooLibrary.Count; i++) arrows[3].Press();   // tatuagem seguinte, Count vezes: nunca volta a nenhuma, para na última da biblioteca
+arrows[2].Press();                      // tatuagem anterior: de nenhuma vai pra última da biblioteca
 sliders[3].value = 1.5f;                // tamanho
 sliders[0].value = 0.25f;               // vermelho
 sliders[6].value = 0.8f;                // zoom
