@@ -122,7 +122,8 @@ internal static class ClothMask {
     private static readonly List<int> _tris = new List<int>();
     /// <summary>
     /// Grow-only buffers sized to the largest tattoo seen so far. They can be longer than the
-    /// current w*h, so every loop is bounded by total rather than by Length.
+    /// current w*h, so every loop is bounded by total rather than by Length. _px is handed whole to
+    /// SetPixels32, which takes exactly w*h pixels, so it is resized to each tattoo instead.
     /// </summary>
     private static byte[] _outA = new byte[0];
     private static bool[] _done = new bool[0];
@@ -163,8 +164,8 @@ internal static class ClothMask {
         if (_outA.Length < total) {
             _outA = new byte[total];
             _done = new bool[total];
-            _px = new Color32[total];
         }
+        if (_px.Length != total) _px = new Color32[total];
         byte[] outA = _outA;
         bool[] done = _done;
         // Alpha starts as the source alpha, so texels outside every triangle keep their original
@@ -235,9 +236,10 @@ internal static class ClothMask {
         }
 
         Texture2D tex = reuse;
-        // A texture is only reused with matching size and RGBA32 format. One that Finish
-        // compressed has another format, so it is replaced with a new one.
-        if (tex == null || tex.width != w || tex.height != h || tex.format != TextureFormat.RGBA32) {
+        // A texture is only reused with matching size, RGBA32 format and its CPU copy. One that
+        // Finish compressed has another format, and one it only released is no longer readable, so
+        // either is replaced with a new one.
+        if (tex == null || tex.width != w || tex.height != h || tex.format != TextureFormat.RGBA32 || !tex.isReadable) {
             tex = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = "ValheimTattoo_Masked" };
             tex.wrapMode = TextureWrapMode.Repeat;
             tex.filterMode = FilterMode.Trilinear;

@@ -162,9 +162,12 @@ namespace ValheimTattoos
         static System.Exception Respin_Finalizer(System.Exception __exception, bool __state)
         {
             // Reapplies the current spin on top of whatever original rotation the other mod left
-            // in place.
+            // in place, which becomes the new original.
             if (__state && _spun != null)
+            {
+                _spunOriginal = _spun.localRotation;
                 _spun.localRotation = _spunOriginal * Quaternion.Euler(0f, _spin, 0f);
+            }
             return __exception;
         }
 

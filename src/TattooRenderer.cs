@@ -240,10 +240,11 @@ namespace ValheimTattoos
                     continue;
                 }
 
-                // inst.Go can be null if Unity destroyed the GameObject from outside; a new slot
-                // is then created.
+                // inst.Go can be null if Unity destroyed the GameObject from outside; what the old
+                // slot still owns is destroyed and a new slot is then created.
                 if (inst == null || inst.Go == null)
                 {
+                    DestroySlot(inst);
                     inst = CreateSlot(slot, body);
                     // The mesh built above belongs to this method until it is assigned, so it has
                     // to be destroyed here or it would leak.

@@ -48,12 +48,19 @@ public class DrawingTests
     public void J7_armour_cuts_the_tattoo_only_where_it_covers()
     {
         using var w = World.WithLibrary();
-        Player p = World.Spawn("1|Chest:tattoo_7:FFFFFF|LeftArm:tattoo_7:FFFFFF");
+        // The face's 16x16 tattoo goes through the mask first, so the chest's 8x8 one follows a larger one.
+        Player p = World.Spawn("1|Face:tattoo_1:FFFFFF|Chest:tattoo_7:FFFFFF|LeftArm:tattoo_7:FFFFFF");
         var vis = p.GetComponent<VisEquipment>();
         vis.SetChestItem("ArmorRagsChest", PlaceholderBody.ChestArmour());
         World.Frames();
         Assert.Equal("ValheimTattoo_Masked", MainTex(World.Shell(p.gameObject, "Chest")).name);
         Assert.Same(TattooLibrary.Get("tattoo_7"), MainTex(World.Shell(p.gameObject, "LeftArm")));
+
+        // A finished 6x6 cut stays RGBA32 but is no longer readable, so it is not written into again.
+        Mesh shell = World.Shell(p.gameObject, "Chest").sharedMesh;
+        byte[] cover = ClothMask.Get(PlaceholderBody.ChestArmour());
+        Texture2D finished = ClothMask.Apply("paint_3", shell, cover, null);
+        Assert.NotNull(ClothMask.Apply("paint_3", shell, cover, null, finished));
 
         vis.SetChestItem("", null);
         World.Frames();

@@ -38,12 +38,12 @@ sealed class World : IDisposable, ILogListener
         if (load) Load();
     }
 
-    // Library: tattoo_1 (the DLL's blank one), paint_2 and paint_3 (coloured: war paint), tattoo_7 (white: skin).
+    // Library: tattoo_1 (the DLL's blank 16x16 one), paint_2 and paint_3 (coloured: war paint; paint_3 is 6x6), tattoo_7 (white: skin).
     public static World WithLibrary()
     {
         var w = new World(load: false);
         Png(w.UserDir, "paint_2.png", 8, 8, new Color32(200, 0, 0, 255), new Color32(200, 0, 0, 255));
-        Png(w.UserDir, "paint_3.png", 8, 8, new Color32(0, 0, 200, 255), new Color32(0, 0, 200, 255));
+        Png(w.UserDir, "paint_3.png", 6, 6, new Color32(0, 0, 200, 255), new Color32(0, 0, 200, 255));
         Png(w.UserDir, "tattoo_7.png", 8, 8, new Color32(255, 255, 255, 255), new Color32(255, 255, 255, 255));
         w.Load();
         return w;

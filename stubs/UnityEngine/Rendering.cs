@@ -72,7 +72,7 @@ namespace UnityEngine
         public void SetPixels32(Color32[] px)
         {
             CheckReadable();
-            if (px.Length < m_width * m_height) throw new UnityException("Array size must be at least width*height");
+            if (px.Length != m_width * m_height) throw new UnityException("SetPixels32 called with invalid number of pixels in the array");
             Array.Copy(px, m_pixels, m_width * m_height);
         }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
