@@ -65,7 +65,7 @@ internal static class Patches {
             ZNetView view = ragdoll.GetComponent<ZNetView>();
             // Stored under a fixed string key, so anything reading the data back must use the same
             // key.
-            if (view != null && view.IsValid() && view.GetZDO() != null) view.GetZDO().Set("ValheimTattoos_Data", data);
+            if (view != null && view.IsValid() && view.GetZDO() != null) view.GetZDO().Set(TattooSet.ZdoKey, data);
             AddRagdollRenderer(ragdoll);
         } catch (Exception e) { Plugin.Log.LogWarning("Tatuagens no ragdoll: " + e.Message); }
     }

@@ -166,11 +166,11 @@ namespace ValheimTattoos
             // Without a Player component, the ZDO is the only source of data, and an empty string
             // means no tattoos.
             if (m_player == null)
-                return HasZdo ? m_nview.GetZDO().GetString("ValheimTattoos_Data", "") : "";
+                return HasZdo ? m_nview.GetZDO().GetString(TattooSet.ZdoKey, "") : "";
             // o dono lê os próprios dados, os outros jogadores leem o que veio pelo ZDO
             if (!HasZdo || m_nview.IsOwner())
                 return TattooSet.GetPlayerData(m_player);
-            return m_nview.GetZDO().GetString("ValheimTattoos_Data", "");
+            return m_nview.GetZDO().GetString(TattooSet.ZdoKey, "");
         }
 
         private void PublishIfOwner()
@@ -181,8 +181,8 @@ namespace ValheimTattoos
             string local = TattooSet.GetPlayerData(m_player);
             ZDO zdo = m_nview.GetZDO();
             // Writes only when the value differs, so a network update is not sent every 0.5 s.
-            if (zdo.GetString("ValheimTattoos_Data", "") != local)
-                zdo.Set("ValheimTattoos_Data", local);
+            if (zdo.GetString(TattooSet.ZdoKey, "") != local)
+                zdo.Set(TattooSet.ZdoKey, local);
         }
 
         private void Apply(TattooSet set, SkinnedMeshRenderer body, bool bodyChanged, byte[] chestMask, byte[] legsMask)
