@@ -317,7 +317,7 @@ namespace ValheimTattoos
             _zoom = Mathf.SmoothDamp(_zoom, TargetZoom, ref _zoomVel, 0.18f, _noMax, dt);
             // SmoothDampAngle takes the short way around, so a spin from 170 to -170 crosses 180
             // rather than sweeping back through 0.
-            _spin = Mathf.SmoothDampAngle(_spin, _spinTarget, ref _spinVel, WheelStep, _noMax, dt);
+            _spin = Mathf.SmoothDampAngle(_spin, _spinTarget, ref _spinVel, 0.06f, _noMax, dt);
             _pitch = Mathf.SmoothDamp(_pitch, _pitchTarget, ref _pitchVel, 0.12f, _noMax, dt);
             // Snaps the tail of a zoom-out to exactly zero, so checks for _zoom > 0 stop firing.
             if (_zoom < 0.002f && TargetZoom <= 0f) _zoom = 0f;

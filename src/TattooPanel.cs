@@ -336,7 +336,7 @@ namespace ValheimTattoos
             {
                 // Only the first six sliders depend on the slot; the zoom slider is handled apart
                 // below.
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < ZoomIndex; i++)
                 {
                     if (ui.Labels[i] != null)
                         ui.Labels[i].text = names[i];
@@ -668,7 +668,7 @@ namespace ValheimTattoos
             // Auto sizing lets long names shrink from the given size before the ellipsis cuts them
             // off.
             t.enableAutoSizing = true;
-            t.fontSizeMin = GapPx;
+            t.fontSizeMin = 10f;
             t.fontSizeMax = size;
             t.alignment = align;
             t.raycastTarget = false;
