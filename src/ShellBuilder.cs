@@ -395,7 +395,7 @@ namespace ValheimTattoos
             if (mesh == null)
             {
                 mesh = new Mesh();
-                mesh.name = "ValheimTattoo_" + slot.ToString();
+                mesh.name = "ValheimTattoo_" + slot;
             }
             else
             {

@@ -419,7 +419,6 @@ namespace ValheimTattoos
             // procura entre todos os materiais carregados os "Standard" com _ALPHATEST_ON
             Shader vanilla = null;
             int bestCount = 0;
-            bool found;
             try
             {
                 Dictionary<Shader, int> seen = new Dictionary<Shader, int>();
@@ -440,7 +439,7 @@ namespace ValheimTattoos
             catch (Exception e) { Plugin.Log.LogDebug("Procura de shader: " + e.Message); }
             // Only a shader found on a game material counts as verified; the fallbacks below keep
             // the search going.
-            found = vanilla != null;
+            bool found = vanilla != null;
             if (vanilla == null)
             {
                 foreach (Shader s in Resources.FindObjectsOfTypeAll<Shader>())
@@ -474,9 +473,7 @@ namespace ValheimTattoos
             {
                 // If keyword lookup is unavailable or throws, the shader is accepted, as the catch
                 // below shows.
-                LocalKeywordSpace ks = sh.keywordSpace;
-                var k = ks.FindKeyword(keyword);
-                return k.isValid;
+                return sh.keywordSpace.FindKeyword(keyword).isValid;
             }
             catch { return true; }
         }

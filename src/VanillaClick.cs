@@ -29,12 +29,11 @@ namespace ValheimTattoos
                 if (f == null) return null;
                 foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll(t))
                 {
-                    object val = f.GetValue(o);
                     // The second check uses Unity's null comparison, which also rejects an object
                     // that has already been destroyed.
-                    if (val as GameObject != null && (UnityEngine.Object)(GameObject)val != null)
+                    if (f.GetValue(o) is GameObject prefab && prefab != null)
                     {
-                        _prefab = (GameObject)val;
+                        _prefab = prefab;
                         break;
                     }
                 }
