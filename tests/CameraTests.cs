@@ -22,7 +22,7 @@ public class CameraTests
         Assert.True(Vector3.Distance(expected, actual) < tolerance, $"{actual} is not {expected}");
 
     [Fact]
-    public void J10_editing_frames_the_slot_and_the_game_camera_comes_back_after()
+    public void Editing_frames_the_slot_and_the_game_camera_comes_back_after()
     {
         using var w = World.WithLibrary();
         Player p = World.Spawn("1|Back:tattoo_7:FFFFFF");

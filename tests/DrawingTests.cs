@@ -8,7 +8,7 @@ public class DrawingTests
     static Texture MainTex(SkinnedMeshRenderer r) => r.sharedMaterial.GetTexture("_MainTex");
 
     [Fact]
-    public void J6_each_slot_gets_a_shell_over_the_body()
+    public void Each_slot_gets_a_shell_over_the_body()
     {
         using var w = World.WithLibrary();
         Player p = World.Spawn("1|Chest:tattoo_7:FFFFFF|LeftLeg:paint_2:FF0000");
@@ -45,7 +45,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void J7_armour_cuts_the_tattoo_only_where_it_covers()
+    public void Armour_cuts_the_tattoo_only_where_it_covers()
     {
         using var w = World.WithLibrary();
         // The face's 16x16 tattoo goes through the mask first, so the chest's 8x8 one follows a larger one.
@@ -88,7 +88,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void J8_the_owner_publishes_its_tattoos_and_other_clients_draw_them()
+    public void The_owner_publishes_its_tattoos_and_other_clients_draw_them()
     {
         using var w = World.WithLibrary();
         const string data = "1|Chest:tattoo_7:FFFFFF";
@@ -113,7 +113,7 @@ public class DrawingTests
     }
 
     [Fact]
-    public void J9_the_corpse_gets_the_tattoos_and_its_own_renderer()
+    public void The_corpse_gets_the_tattoos_and_its_own_renderer()
     {
         using var w = World.WithLibrary();
         World.Spawn("1|Chest:tattoo_7:FFFFFF").OnDeath();

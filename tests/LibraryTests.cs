@@ -10,7 +10,7 @@ public class LibraryTests
     static readonly Color32 Red = new Color32(200, 0, 0, 255), Blue = new Color32(0, 0, 200, 255);
 
     [Fact]
-    public void J3_the_library_lists_the_dll_then_the_builtin_folder_then_the_user_folder()
+    public void The_library_lists_the_dll_then_the_builtin_folder_then_the_user_folder()
     {
         using var w = new World(load: false);
         World.Png(Path.Combine(w.ModDir, "Tattoos"), "tattoo_5.png", 8, 8, Red, Blue);

@@ -10,7 +10,7 @@ public class LoadTests
     static readonly string[] Options = { "EsconderTudoComArmaduraDePeito", "EsconderRostoComCapacete", "EsconderPernasComArmaduraDePernas" };
 
     [Fact]
-    public void J1_Awake_sets_up_the_mod_and_OnDestroy_removes_the_patches()
+    public void Awake_sets_up_the_mod_and_OnDestroy_removes_the_patches()
     {
         using var w = new World();
         string cfg = File.ReadAllText(Path.Combine(w.UserDir, "ValheimTattoos.cfg"));
@@ -26,7 +26,7 @@ public class LoadTests
     }
 
     [Fact]
-    public void J2_without_a_graphics_device_the_mod_stays_inactive()
+    public void Without_a_graphics_device_the_mod_stays_inactive()
     {
         using var w = new World(load: false);
         SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null;
@@ -58,7 +58,7 @@ public class LoadTests
     }
 
     [Fact]
-    public void J11_translation_files_are_written_and_the_labels_follow_the_game_language()
+    public void Translation_files_are_written_and_the_labels_follow_the_game_language()
     {
         using var w = new World();
         foreach (string lang in new[] { "English", "Portuguese_Brazilian" })

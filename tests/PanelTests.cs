@@ -13,7 +13,7 @@ public class PanelTests
     }
 
     [Fact]
-    public void J4_the_panel_sits_beside_the_wood_frame_and_edits_the_character()
+    public void The_panel_sits_beside_the_wood_frame_and_edits_the_character()
     {
         using var w = World.WithLibrary();
         Player p = World.Spawn("1|Chest:tattoo_7:112233");
@@ -94,7 +94,7 @@ public class PanelTests
     }
 
     [Fact]
-    public void J5_Apply_keeps_the_choice_and_Cancel_brings_back_the_snapshot()
+    public void Apply_keeps_the_choice_and_Cancel_brings_back_the_snapshot()
     {
         using var w = World.WithLibrary();
         Player p = World.Spawn("1|Back:paint_2:FFFFFF");
