@@ -514,20 +514,20 @@ namespace ValheimTattoos
 
                 // The clone keeps the vanilla look and sound scripts; its old listeners are
                 // replaced just below.
-                GameObject go2 = UnityEngine.Object.Instantiate(vanilla.gameObject, ui.Root, false);
-                go2.name = "Slider_" + i;
-                go2.SetActive(true);
+                GameObject sliderGo = UnityEngine.Object.Instantiate(vanilla.gameObject, ui.Root, false);
+                sliderGo.name = "Slider_" + i;
+                sliderGo.SetActive(true);
                 // Localisation scripts are removed so they do not overwrite the labels set here.
-                StripLocalize(go2);
+                StripLocalize(sliderGo);
 
-                RectTransform rt = (RectTransform)go2.transform;
+                RectTransform rt = (RectTransform)sliderGo.transform;
                 // Keeps the template height when it is usable, capped at 28 px; a height of 4 px
                 // or less is taken as unset and becomes 20 px.
                 float sh = rt.rect.height > 4f ? Mathf.Min(rt.rect.height, 28f) : 20f;
                 Place(rt, new Vector2(48f, y - 1f), new Vector2(180f, sh));
                 rt.pivot = new Vector2(0.5f, 1f);
 
-                Slider slider = go2.GetComponent<Slider>();
+                Slider slider = sliderGo.GetComponent<Slider>();
                 // A fresh event drops the listeners copied from the vanilla slider, so moving it
                 // does not change the hair.
                 slider.onValueChanged = new Slider.SliderEvent();
@@ -553,7 +553,7 @@ namespace ValheimTattoos
                     slider.onValueChanged.AddListener(v => TattooCamera.TargetZoom = v);
                 else
                     slider.onValueChanged.AddListener(v => OnSlider(idx, v));
-                ReattachSfx(go2);
+                ReattachSfx(sliderGo);
 
                 // O preenchimento ganha a cor da sua linha.
                 if (slider.fillRect != null)
